@@ -17,10 +17,12 @@ namespace Fenletra
             if (string.IsNullOrWhiteSpace(host)) return -1;
             try
             {
-                using var p = new Ping();
                 long best = -1;
                 for (int i = 0; i < 3; i++)
                 {
+                    // A Ping of its own for each send: Mono clears a Ping's busy flag only after the
+                    // awaiting code has resumed, so a reused one throws on the next send.
+                    using var p = new Ping();
                     // 1500 ms per send, so up to about 4.5 s passes before the TCP fallback.
                     PingReply r = await p.SendPingAsync(host, 1500);
                     if (r.Status == IPStatus.Success && (best < 0 || r.RoundtripTime < best))

@@ -305,7 +305,7 @@ namespace Fenletra
                         ReleaseCapture();
                         // The webview holds mouse capture, so capture is released first.
                         // WM_NCLBUTTONDOWN with HT_CAPTION then starts the native move loop.
-                        SendMessage(Handle, WM_NCLBUTTONDOWN, HT_CAPTION, IntPtr.Zero);
+                        SendMessage(Handle, WM_NCLBUTTONDOWN, (IntPtr)HT_CAPTION, IntPtr.Zero);
                         break;
                     }
                     case "windowResize":
@@ -650,6 +650,9 @@ namespace Fenletra
             catch { }
         }
 
+        private void ShowTrayNotification(string title, string text) =>
+            _trayIcon.ShowBalloonTip(3000, title, text, ToolTipIcon.Info);
+
         private void ShowAndRestore()
         {
             if (InvokeRequired) { BeginInvoke(new Action(ShowAndRestore)); return; }
@@ -722,8 +725,9 @@ namespace Fenletra
 
         private void LogMsg(string text, string level) => PostWebMessage(new { type = "log", text, level });
 
-        // DNS servers the app tunnel (mode 'apps') resolves through
-        private static string[] DnsServersFor(string provider) => (provider ?? "").ToLowerInvariant() switch
+        // DNS servers the app tunnel (mode 'apps') and DNS protection resolve through; FENLETRA_DNS_SERVERS
+        // (comma-separated) replaces every provider's list, so runs and tests stay on this machine.
+        internal static string[] DnsServersFor(string provider) => Environment.GetEnvironmentVariable("FENLETRA_DNS_SERVERS")?.Split(',') ?? (provider ?? "").ToLowerInvariant() switch
         {
             "google" => new[] { "8.8.8.8", "8.8.4.4" },
             "quad9" => new[] { "9.9.9.9" },
