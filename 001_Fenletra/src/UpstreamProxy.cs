@@ -30,4 +30,6 @@ namespace Fenletra
 
         public string Label => $"{Kind.ToString().ToUpperInvariant()} {Host}:{Port}";
     }
+
+    internal enum ProxyKind { Http, Https, Socks5 }
 }
