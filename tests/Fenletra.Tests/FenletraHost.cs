@@ -25,12 +25,9 @@ internal sealed class FenletraHost : IDisposable
     private readonly string _bridge;
     private readonly List<JsonElement> _unread = new();
 
-    private readonly bool _ownsHome;
-
-    private FenletraHost(string home, bool ownsHome, int port, Process process)
+    private FenletraHost(string home, int port, Process process)
     {
         Home = home;
-        _ownsHome = ownsHome;
         Process = process;
         _bridge = $"http://127.0.0.1:{port}/__bridge/";
     }
@@ -78,12 +75,11 @@ internal sealed class FenletraHost : IDisposable
     /// <summary>Starts fenletra (the built one, or exe) and returns once the page's ready has been answered with hostInfo.</summary>
     public static FenletraHost Start(IDictionary<string, string>? env = null, string? home = null, string? exe = null, params string[] args)
     {
-        bool ownsHome = home == null;
         home ??= NewHome();
         int port = FreePort();
         var vars = new Dictionary<string, string>(env ?? new Dictionary<string, string>()) { ["FENLETRA_WEBVIEW_PORT"] = port.ToString() };
         var process = Process.Start(MonoStart(exe ?? Built("001_Fenletra", "fenletra.exe"), home, vars, args))!;
-        var host = new FenletraHost(home, ownsHome, port, process);
+        var host = new FenletraHost(home, port, process);
         process.OutputDataReceived += (_, e) => { lock (host.Output) host.Output.AppendLine(e.Data); };
         process.ErrorDataReceived += (_, e) => { lock (host.Output) host.Output.AppendLine(e.Data); };
         process.BeginOutputReadLine();
@@ -168,8 +164,7 @@ internal sealed class FenletraHost : IDisposable
     {
         try { if (!Process.HasExited) Process.Kill(); Process.WaitForExit(5000); } catch { }
         _http.Dispose();
-        // A HOME the test handed in may still be needed after this run.
-        if (_ownsHome) try { Directory.Delete(Home, true); } catch { }
+        try { Directory.Delete(Home, true); } catch { }
     }
 
     // Opens the event stream (retrying while the program starts) and reads it on a thread of its own.
