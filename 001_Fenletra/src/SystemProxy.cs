@@ -22,7 +22,8 @@ internal static class SystemProxy
     {
         using var settings = Registry.CurrentUser.CreateSubKey(SettingsKey);
         // Only the first Enable saves, so a second one never records our own proxy as the user's.
-        if (Registry.CurrentUser.OpenSubKey(BackupKey) is not { } existing)
+        using var existing = Registry.CurrentUser.OpenSubKey(BackupKey);
+        if (existing == null)
         {
             using var backup = Registry.CurrentUser.CreateSubKey(BackupKey);
             // The marker keeps the key even when the user had none of the values set.
@@ -30,7 +31,6 @@ internal static class SystemProxy
             foreach (var name in Names)
                 if (settings.GetValue(name) is { } value) backup.SetValue(name, value, settings.GetValueKind(name));
         }
-        else existing.Dispose();
         settings.SetValue("ProxyEnable", 1, RegistryValueKind.DWord);
         settings.SetValue("ProxyServer", "127.0.0.1:" + port);
         if (bypassLocal) settings.SetValue("ProxyOverride", "<local>");

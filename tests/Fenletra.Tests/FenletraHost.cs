@@ -142,6 +142,13 @@ internal sealed class FenletraHost : IDisposable
             : null;
     }
 
+    /// <summary>Whether a window with exactly that title is shown on the test display.</summary>
+    public static bool Visible(string title)
+    {
+        try { return Sh($"xdotool search --onlyvisible --name '^{title}$'").Trim().Length > 0; }
+        catch (InvalidOperationException) { return false; } // xdotool exits 1 when nothing matches
+    }
+
     /// <summary>Runs a bash command line and returns its standard output; throws when it fails.</summary>
     public static string Sh(string command)
     {

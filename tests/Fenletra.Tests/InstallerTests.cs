@@ -79,7 +79,7 @@ public sealed class InstallerTests : IDisposable
         using var setup = Process.Start(MonoStart(Built("002_FenletraInstaller", "fenletra-setup.exe"), _home, env))!;
         try
         {
-            Eventually(() => !setup.HasExited ? Sh("xdotool search --onlyvisible --name '^Install$' || true").Trim().Length > 0
+            Eventually(() => !setup.HasExited ? Visible("Install")
                 : throw new InvalidOperationException("setup ended: " + setup.StandardError.ReadToEnd()), 60000, "Install button");
             Sh("xdotool mousemove --window $(xdotool search --onlyvisible --name '^Install$' | head -1) 20 15 click 1");
             Assert.True(setup.WaitForExit(60000), "the setup window did not close");

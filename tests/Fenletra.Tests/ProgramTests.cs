@@ -9,12 +9,6 @@ public class ProgramTests
 {
     private const string InternetSettings = "software/microsoft/windows/currentversion/internet settings";
 
-    private static bool Visible(string title)
-    {
-        try { return Sh($"xdotool search --onlyvisible --name '^{title}$'").Trim().Length > 0; }
-        catch (InvalidOperationException) { return false; } // xdotool exits 1 when nothing matches
-    }
-
     /// <summary>Types a path into the open file dialog with that title and confirms it.</summary>
     private static void AnswerDialog(string title, string path)
     {
