@@ -381,7 +381,7 @@ namespace Fenletra
                     {
                         // Only a literal true turns the shield on; anything else turns it off.
                         bool on = payload.ValueKind == JsonValueKind.Object && payload.TryGetProperty("enabled", out var v) && v.ValueKind == JsonValueKind.True;
-                        _ = Task.Run(() => Fenletra.KillSwitchManager.SetIpv6Shield(on));
+                        _vpnController.SetIpv6Shield(on);
                         break;
                     }
                     case "setKillSwitch":

@@ -6,6 +6,7 @@ using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Security;
 using System.Net.Sockets;
+using System.Runtime.InteropServices;
 using System.Security.Authentication;
 using System.Text;
 using System.Threading;
@@ -144,17 +145,20 @@ namespace Fenletra
                     string authority = connect ? url : slash < 0 ? url.Substring(7) : url.Substring(7, slash - 7);
                     var (host, port) = SplitHostPort(authority, connect ? 443 : 80);
                     target = HostPort(host, port);
-                    try { remote = await OpenOutAsync(host, port); }
+                    // An HTTP or HTTPS upstream takes a plain http:// request as it is: many allow CONNECT to TLS ports only.
+                    bool asProxy = !connect && _up is { Kind: not ProxyKind.Socks5 };
+                    try { remote = await OpenOutAsync(host, port, asProxy); }
                     catch (Exception ex) { await HttpErrorAsync(s, "502 Bad Gateway", ShortError(ex)); throw; }
                     if (connect) await WriteAsync(s, "HTTP/1.1 200 Connection established\r\n\r\n");
                     else
                     {
-                        // Origin form, and one request per connection: the next one may be for another host.
-                        var head = new StringBuilder($"{parts[0]} {(slash < 0 ? "/" : url.Substring(slash))} {parts[2]}\r\n");
+                        // Origin form (absolute to a proxy), and one request per connection: the next one may be for another host.
+                        var head = new StringBuilder($"{parts[0]} {(asProxy ? url : slash < 0 ? "/" : url.Substring(slash))} {parts[2]}\r\n");
                         foreach (var l in lines.Skip(1))
                             if (l.Length > 0 && !l.StartsWith("Proxy-", StringComparison.OrdinalIgnoreCase)
                                 && !l.StartsWith("Connection:", StringComparison.OrdinalIgnoreCase) && !l.StartsWith("Keep-Alive:", StringComparison.OrdinalIgnoreCase))
                                 head.Append(l).Append("\r\n");
+                        if (asProxy && _up!.HasAuth) head.Append("Proxy-Authorization: " + _up.BasicHeader + "\r\n");
                         await WriteAsync(remote, head.Append("Connection: close\r\n\r\n").ToString());
                     }
                 }
@@ -172,10 +176,10 @@ namespace Fenletra
             }
         }
 
-        private async Task<Stream> OpenOutAsync(string host, int port)
+        private async Task<Stream> OpenOutAsync(string host, int port, bool asProxy = false)
         {
             using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(30));
-            var stream = _up != null ? await OpenAsync(_up, host, port, cts.Token) : await DirectAsync(host, port, cts.Token);
+            var stream = _up != null ? await OpenAsync(_up, host, port, cts.Token, asProxy) : await DirectAsync(host, port, cts.Token);
             Track(stream);
             return stream;
         }
@@ -183,8 +187,9 @@ namespace Fenletra
         /// <summary>
         /// Opens a stream to host:port tunnelled through the upstream proxy. The host name goes to the proxy
         /// unresolved. Failures after the proxy has answered are ProxyExceptions; a cancelled token gives a TimeoutException.
+        /// With asProxy an HTTP or HTTPS proxy gets no CONNECT: the caller sends its plain http:// request to it.
         /// </summary>
-        internal static async Task<Stream> OpenAsync(UpstreamProxy up, string host, int port, CancellationToken ct)
+        internal static async Task<Stream> OpenAsync(UpstreamProxy up, string host, int port, CancellationToken ct, bool asProxy = false)
         {
             var tcp = new TcpClient();
             // net48 sockets take no token: closing the socket is what ends a pending wait.
@@ -202,7 +207,7 @@ namespace Fenletra
                 try
                 {
                     if (up.Kind == ProxyKind.Socks5) await Socks5ConnectAsync(s, up, host, port);
-                    else await HttpConnectAsync(s, up, host, port);
+                    else if (!asProxy) await HttpConnectAsync(s, up, host, port);
                 }
                 catch (IOException ex) when (ex is not ProxyException)
                 {
@@ -221,9 +226,14 @@ namespace Fenletra
             string status = (await ReadHeadAsync(s, "")).Split('\r')[0];   // "HTTP/1.1 200 Connection established"
             if (!status.StartsWith("HTTP/") || status.Length < 12) throw new ProxyException("The proxy does not speak HTTP");
             string code = status.Substring(9, 3);
-            // tinyproxy answers a missing or wrong login with 401 instead of 407.
-            if (code is "407" or "401") throw new ProxyException(up.HasAuth ? "The proxy rejected the login" : "The proxy requires a login", auth: true);
+            ThrowIfLoginRefused(up, code);
             if (code != "200") throw new ProxyException("The proxy refused: " + status.Substring(9));
+        }
+
+        // tinyproxy answers a missing or wrong login with 401 instead of 407.
+        internal static void ThrowIfLoginRefused(UpstreamProxy up, string code)
+        {
+            if (code is "407" or "401") throw new ProxyException(up.HasAuth ? "The proxy rejected the login" : "The proxy requires a login", auth: true);
         }
 
         // RFC 1928, with the user/password sub-negotiation of RFC 1929.
@@ -282,12 +292,12 @@ namespace Fenletra
                 .FirstOrDefault(a => a.AddressFamily == AddressFamily.InterNetwork);
             // Never fall back to the default route: that would leak the app's traffic outside the VPN.
             if (local == null) throw new ProxyException($"The VPN adapter (interface {index}) is not up, so nothing was sent");
-            var ip = IPAddress.TryParse(host, out var literal) ? literal : await ResolveAsync(host, local, ct);
-            // Windows sends from a bound address through that address's adapter (strong host model).
+            var ip = IPAddress.TryParse(host, out var literal) ? literal : await ResolveAsync(host, local, index, ct);
             var tcp = new TcpClient(new IPEndPoint(local, 0));
             using var reg = ct.Register(tcp.Close);
             try
             {
+                SendThrough(tcp.Client, index);
                 await tcp.ConnectAsync(ip, port);
                 return tcp.GetStream();
             }
@@ -296,7 +306,7 @@ namespace Fenletra
         }
 
         // A plain RFC 1035 A query over UDP, sent from the adapter's address so the lookup also stays in the tunnel.
-        private async Task<IPAddress> ResolveAsync(string name, IPAddress local, CancellationToken ct)
+        private async Task<IPAddress> ResolveAsync(string name, IPAddress local, int index, CancellationToken ct)
         {
             var id = (ushort)new Random().Next(65536);
             var query = new List<byte> { (byte)(id >> 8), (byte)id, 1, 0, 0, 1, 0, 0, 0, 0, 0, 0 };   // RD, one question
@@ -313,6 +323,7 @@ namespace Fenletra
                 try
                 {
                     using var udp = new UdpClient(new IPEndPoint(local, 0));
+                    SendThrough(udp.Client, index);
                     await udp.SendAsync(query.ToArray(), query.Count, new IPEndPoint(IPAddress.Parse(server), 53));
                     var recv = udp.ReceiveAsync();
                     if (await Task.WhenAny(recv, Task.Delay(3000, ct)) != recv) continue;
@@ -322,6 +333,19 @@ namespace Fenletra
                 catch (Exception ex) when (ex is not SocketException { SocketErrorCode: SocketError.HostNotFound }) { }
             }
             throw new ProxyException("No DNS server answered for " + name);
+        }
+
+        [DllImport("ws2_32.dll", SetLastError = true)]
+        private static extern int setsockopt(IntPtr s, int level, int optname, byte[] optval, int optlen);
+
+        /// <summary>
+        /// IP_UNICAST_IF (IPPROTO_IP, 31; the index in network byte order): the socket's packets leave through the
+        /// tunnel's interface even where no route of the tunnel covers the destination. Mono's SetSocketOption refuses it.
+        /// </summary>
+        private static void SendThrough(Socket socket, int index)
+        {
+            if (setsockopt(socket.Handle, 0, 31, BitConverter.GetBytes(IPAddress.HostToNetworkOrder(index)), 4) != 0)
+                throw new SocketException(Marshal.GetLastWin32Error());
         }
 
         private static IPAddress? ReadAnswer(byte[] m, ushort id)

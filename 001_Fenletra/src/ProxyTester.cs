@@ -37,8 +37,10 @@ namespace Fenletra
             try
             {
                 var url = new Uri(Environment.GetEnvironmentVariable("FENLETRA_PROBE_" + name) is { Length: > 0 } v ? v : https ? DefaultHttps : DefaultHttp);
+                // As ProxyEngine sends it: plain http:// to an HTTP or HTTPS proxy goes as a proxy request, not through CONNECT.
+                bool asProxy = url.Scheme == Uri.UriSchemeHttp && up.Kind != ProxyKind.Socks5;
                 var sw = Stopwatch.StartNew();
-                using var tunnel = await ProxyEngine.OpenAsync(up, url.DnsSafeHost, url.Port, ct);
+                using var tunnel = await ProxyEngine.OpenAsync(up, url.DnsSafeHost, url.Port, ct, asProxy);
                 r["reachable"] = true;
                 if (up.HasAuth) r["authOk"] = true;
                 if (!r.ContainsKey("latencyMs")) r["latencyMs"] = sw.ElapsedMilliseconds;
@@ -50,9 +52,12 @@ namespace Fenletra
                     await tls.AuthenticateAsClientAsync(url.DnsSafeHost);
                     s = tls;
                 }
-                var req = Encoding.ASCII.GetBytes($"GET {url.PathAndQuery} HTTP/1.1\r\nHost: {url.Authority}\r\nConnection: close\r\n\r\n");
+                var req = Encoding.ASCII.GetBytes($"GET {(asProxy ? url.AbsoluteUri : url.PathAndQuery)} HTTP/1.1\r\nHost: {url.Authority}\r\n"
+                    + (asProxy && up.HasAuth ? "Proxy-Authorization: " + up.BasicHeader + "\r\n" : "") + "Connection: close\r\n\r\n");
                 await s.WriteAsync(req, 0, req.Length);
-                if (Encoding.ASCII.GetString(await ProxyEngine.ReadExactAsync(s, 5)) != "HTTP/") throw new IOException("Not an HTTP answer");
+                var status = Encoding.ASCII.GetString(await ProxyEngine.ReadExactAsync(s, 12));   // "HTTP/1.1 200"
+                if (!status.StartsWith("HTTP/")) throw new IOException("Not an HTTP answer");
+                if (asProxy) ProxyEngine.ThrowIfLoginRefused(up, status.Substring(9, 3));
                 return true;
             }
             catch (Exception ex)

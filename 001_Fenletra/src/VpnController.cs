@@ -120,6 +120,9 @@ namespace Fenletra
             await KillSwitchAsync(false, null);
         }
 
+        /// <summary>Through the same queue as the lockdown, so the shield and the kill switch change in the order asked.</summary>
+        public void SetIpv6Shield(bool enabled) => _ = FirewallAsync(() => KillSwitchManager.SetIpv6Shield(enabled));
+
         public void SetKillSwitch(bool enabled)
         {
             _killSwitch = enabled;
@@ -178,6 +181,9 @@ namespace Fenletra
             if (dns != null)
             {
                 foreach (var d in dns) Add("--dhcp-option", "DNS", d);
+                // Without the pulled routes the servers would be reached outside the tunnel, where block-outside-dns blocks them.
+                if (Plan.Mode is "apps" or "only")
+                    foreach (var d in dns) Add("--route", d, "255.255.255.255");
                 Add("--block-outside-dns");
             }
 
@@ -431,15 +437,23 @@ namespace Fenletra
             OnStatusChanged?.Invoke("DISCONNECTED", null);
         }
 
-        /// <summary>netsh is slow, so lockdown changes run off the caller's thread, one after another.</summary>
-        private Task KillSwitchAsync(bool on, string? serverIp)
+        private Task KillSwitchAsync(bool on, string? serverIp) => FirewallAsync(() =>
         {
-            lock (_lock)
-                return _killSwitchChain = _killSwitchChain.ContinueWith(_ =>
-                {
-                    if (on) KillSwitchManager.EnableLockdown(serverIp);
-                    else if (KillSwitchManager.IsActive) KillSwitchManager.Disable();
-                }, TaskScheduler.Default);
+            if (on) KillSwitchManager.EnableLockdown(serverIp);
+            else
+            {
+                // Also when IsActive is false: a run that ended locked down leaves its rules. Disable takes the
+                // IPv6 shield's rule too, so an active shield is put back.
+                bool shield = KillSwitchManager.Ipv6ShieldActive;
+                KillSwitchManager.Disable();
+                if (shield) KillSwitchManager.SetIpv6Shield(true);
+            }
+        });
+
+        /// <summary>netsh is slow, so firewall changes run off the caller's thread, one after another.</summary>
+        private Task FirewallAsync(Action change)
+        {
+            lock (_lock) return _killSwitchChain = _killSwitchChain.ContinueWith(_ => change(), TaskScheduler.Default);
         }
 
         private void Log(string text, string level) => OnLog?.Invoke(text, level);

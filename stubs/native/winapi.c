@@ -1,15 +1,20 @@
-/* Stand-in for the Windows DLLs that fenletra and its installer call (user32, crypt32, kernel32, wininet).
- * The build compiles this one file into libuser32.so, libcrypt32.so, libkernel32.so and libwininet.so; Mono
- * finds "user32.dll" as libuser32.so through LD_LIBRARY_PATH.
+/* Stand-in for the Windows DLLs that fenletra and its installer call (user32, crypt32, kernel32, wininet, ws2_32).
+ * The build compiles this one file into libuser32.so, libcrypt32.so, libkernel32.so, libwininet.so and
+ * libws2_32.so; Mono finds "user32.dll" as libuser32.so through LD_LIBRARY_PATH.
  * CryptProtectData/CryptUnprotectData do real per-user encryption: AES-256-GCM under a key file that only the
  * user can read, made on first use. No Windows window manager stands behind Mono, so the window calls are
- * plain stand-ins, and there is no WinINET to tell of a proxy change. */
+ * plain stand-ins, and there is no WinINET to tell of a proxy change. ws2_32's setsockopt does IP_UNICAST_IF with
+ * Linux's SO_BINDTODEVICE. */
+#include <arpa/inet.h>
 #include <errno.h>
 #include <fcntl.h>
+#include <net/if.h>
 #include <stdint.h>
 #include <stdlib.h>
 #include <string.h>
+#include <sys/socket.h>
 #include <sys/stat.h>
+#include <sys/syscall.h>
 #include <stdio.h>
 #include <unistd.h>
 #include <openssl/evp.h>
@@ -29,6 +34,19 @@ int ReleaseCapture(void) { return 1; }
 int ShowWindow(void *hwnd, int cmd) { return 0; }
 
 int InternetSetOption(void *handle, int option, void *buffer, int length) { return 1; }
+
+/* Windows' IP_UNICAST_IF (IPPROTO_IP, 31, an interface index in network byte order) sends through that interface;
+ * Linux binds the socket to the interface's name for that. The system call is made directly: calling setsockopt
+ * from here could come back to this function. */
+int setsockopt(int fd, int level, int name, const void *value, socklen_t length)
+{
+    char ifname[IF_NAMESIZE];
+    uint32_t index;
+    if (level != 0 || name != 31 || length != sizeof index) return syscall(SYS_setsockopt, fd, level, name, value, length);
+    memcpy(&index, value, sizeof index);
+    if (!if_indextoname(ntohl(index), ifname)) return -1;
+    return syscall(SYS_setsockopt, fd, SOL_SOCKET, SO_BINDTODEVICE, ifname, (socklen_t)(strlen(ifname) + 1));
+}
 
 void *LocalFree(void *mem)
 {

@@ -1,7 +1,5 @@
 using System.Diagnostics;
-using System.Net.NetworkInformation;
 using System.Net.Sockets;
-using System.Reflection;
 using System.Text.Json;
 using Xunit;
 
@@ -35,8 +33,9 @@ public class LocalServers : IDisposable
 }
 
 /// <summary>
-/// tinyproxy (HTTP, BasicAuth u/p), stunnel4 in front of it (HTTPS proxy), microsocks (SOCKS5 u/p) and an HTTP and an
-/// HTTPS target, all on loopback, with certificates from a CA made here.
+/// tinyproxy (HTTP, BasicAuth u/p, CONNECT only to the HTTPS target's port, as Debian's allows only 443 and 563),
+/// stunnel4 in front of it (HTTPS proxy), microsocks (SOCKS5 u/p) and an HTTP and an HTTPS target, all on loopback,
+/// with certificates from a CA made here.
 /// </summary>
 public sealed class ProxyServers : LocalServers
 {
@@ -46,7 +45,7 @@ public sealed class ProxyServers : LocalServers
         Sh("openssl req -x509 -newkey rsa:2048 -nodes -keyout ca.key -out ca.crt -days 1 -subj /CN=TestCA"
            + " && openssl req -newkey rsa:2048 -nodes -keyout s.key -out s.csr -subj /CN=localhost && echo subjectAltName=DNS:localhost > ext"
            + " && openssl x509 -req -in s.csr -CA ca.crt -CAkey ca.key -CAcreateserial -out s.crt -days 1 -extfile ext && cat s.crt s.key > s.pem");
-        File.WriteAllText(Path.Combine(Dir, "tiny.conf"), $"Port {Tiny}\nListen 127.0.0.1\nAllow 127.0.0.1\nBasicAuth u p\nLogLevel Info\nLogFile \"{Dir}/tiny.log\"\n");
+        File.WriteAllText(Path.Combine(Dir, "tiny.conf"), $"Port {Tiny}\nListen 127.0.0.1\nAllow 127.0.0.1\nBasicAuth u p\nConnectPort {Https}\nLogLevel Info\nLogFile \"{Dir}/tiny.log\"\n");
         File.WriteAllText(Path.Combine(Dir, "stunnel.conf"), $"foreground = yes\npid =\n[p]\naccept = 127.0.0.1:{Tls}\nconnect = 127.0.0.1:{Tiny}\ncert = {Dir}/s.pem\n");
         File.WriteAllText(Path.Combine(Dir, "tls.py"), "import http.server as h, ssl, sys\ns = h.HTTPServer(('127.0.0.1', int(sys.argv[1])), h.SimpleHTTPRequestHandler)\n"
             + "c = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER); c.load_cert_chain('s.pem')\ns.socket = c.wrap_socket(s.socket, server_side=True)\ns.serve_forever()\n");
@@ -122,8 +121,8 @@ public sealed class ProxyTests : IClassFixture<ProxyServers>
         host.WaitFor("proxyStatus", m => m.GetProperty("state").GetString() == "connected", 40000);
         Assert.Equal("hello-target", _s.Sh($"curl -s -m 10 -x http://127.0.0.1:18080 http://127.0.0.1:{_s.Http}/"));
         Assert.Equal("hello-target", _s.Sh($"curl -s -m 10 --cacert ca.crt -x socks5h://127.0.0.1:18080 https://localhost:{_s.Https}/"));
-        // Both went out through tinyproxy; the SOCKS name reached it unresolved.
-        Assert.Contains($"CONNECT 127.0.0.1:{_s.Http}", _s.Log("tiny.log"));
+        // Both went out through tinyproxy, plain http:// as a proxy request; the SOCKS name reached it unresolved.
+        Assert.Contains($"GET http://127.0.0.1:{_s.Http}/ HTTP/1.1", _s.Log("tiny.log"));
         Assert.Contains($"CONNECT localhost:{_s.Https}", _s.Log("tiny.log"));
 
         host.Post("launchApp", new { path = app, via = "proxy" });
@@ -147,47 +146,5 @@ public sealed class ProxyTests : IClassFixture<ProxyServers>
         File.Delete(Path.Combine(host.Home, ".config/dpapi-stand-in.key"));
         host.Post("proxyTest", test);
         Assert.False(Result(host, "vault").GetProperty("authOk").GetBoolean());
-    }
-
-    private const string DnsResponder = """
-        import socket, sys
-        s = socket.socket(socket.AF_INET, socket.SOCK_DGRAM); s.bind((sys.argv[1], 53))
-        while True:
-            q, a = s.recvfrom(512); end = q.index(0, 12) + 5; hit = q[12:end - 4] == b'\6target\4test\0'
-            print('query from', a[0], hit, flush=True)
-            s.sendto(q[:2] + (b'\x81\x80\0\1\0\1' if hit else b'\x81\x83\0\1\0\0') + b'\0\0\0\0' + q[12:end]
-                     + (b'\xc0\x0c\0\1\0\1\0\0\0\x3c\0\4' + bytes([10, 213, 9, 2]) if hit else b''), a)
-        """;
-
-    [Fact]
-    public void Gateway_ResolvesByTunnelDns_SendsFromTunnelAddress_RefusesWithoutTunnel()
-    {
-        // Two veth pairs into one namespace: the target (10.213.9.2) is routed through the first, and the "tunnel"
-        // is the second, so seeing its address (10.213.9.5) at the target shows the gateway bound to the tunnel.
-        const string ns = "fenletra-test-gw";
-        _s.Sh($"ip netns add {ns} && ip link add fgw0 type veth peer name fgw1 netns {ns} && ip link add fgw2 type veth peer name fgw3 netns {ns}"
-              + " && ip addr add 10.213.9.1/30 dev fgw0 && ip addr add 10.213.9.5/30 dev fgw2 && ip link set fgw0 up && ip link set fgw2 up"
-              + $" && ip -n {ns} addr add 10.213.9.2/30 dev fgw1 && ip -n {ns} addr add 10.213.9.6/30 dev fgw3 && ip -n {ns} link set fgw1 up && ip -n {ns} link set fgw3 up");
-        try
-        {
-            using var servers = new LocalServers();
-            File.WriteAllText(Path.Combine(servers.Dir, "dns.py"), DnsResponder);
-            servers.Serve($"ip netns exec {ns} python3 dns.py 10.213.9.6", name: "dns");
-            servers.Serve($"ip netns exec {ns} python3 -m http.server 8080 --bind 10.213.9.2", "10.213.9.2", 8080, "web");
-            int tunnel = NetworkInterface.GetAllNetworkInterfaces().First(n => n.Name == "fgw2").GetIPProperties().GetIPv4Properties().Index;
-            var engine = Assembly.LoadFrom(FenletraHost.Built("001_Fenletra", "fenletra.exe")).GetType("Fenletra.ProxyEngine")!;
-            var log = new List<string>();
-            foreach (var index in new[] { tunnel, 0 })
-            {
-                using var gw = (IDisposable)Activator.CreateInstance(engine, null, (Func<int>)(() => index), new[] { "10.213.9.6" }, (Action<string, string>)((t, _) => { lock (log) log.Add(t); }))!;
-                engine.GetMethod("Start")!.Invoke(gw, new object[] { 0 });
-                var body = servers.Sh($"curl -s -m 10 -x socks5h://127.0.0.1:{engine.GetProperty("Port")!.GetValue(gw)} http://target.test:8080/ || true");
-                Assert.Equal(index == 0 ? "" : "hello-target", body);
-            }
-            Assert.Contains("query from 10.213.9.5 True", servers.Log("dns.log"));
-            Assert.Contains("10.213.9.5 - -", servers.Log("web.log"));
-            lock (log) Assert.Contains(log, l => l.Contains("(interface 0) is not up"));
-        }
-        finally { _s.Sh($"ip netns del {ns}"); }
     }
 }

@@ -7,7 +7,8 @@ namespace Fenletra.Tests;
 /// <summary>
 /// The servers: Debian's openvpn (UDP 10.214.0.0/24, TCP 10.214.1.0/24, login checked by a script) and a wireguard-go
 /// peer (10.216.0.1) in the namespace fenletra-vpn, joined to this machine by the veth pair fvpn0 10.215.0.1/30 -
-/// fvpn1 10.215.0.2/30. 10.217.0.1 and an HTTP server on port 8080 exist only on the namespace's side.
+/// fvpn1 10.215.0.2/30. 10.217.0.1, an HTTP server on port 8080 and a DNS server that answers far.lab with 10.217.0.1
+/// exist only on the namespace's side.
 /// </summary>
 public sealed class VpnLab : IDisposable
 {
@@ -39,13 +40,26 @@ public sealed class VpnLab : IDisposable
           $(cat wc.key) $(wg pubkey < ws.key) > wg.conf
         mkdir -p www; echo fenletra-lab > www/index.html
         (ip netns exec $NS python3 -m http.server 8080 -d www >/dev/null 2>&1 &)
+        (ip netns exec $NS python3 dns.py 10.217.0.1 far.lab >/dev/null 2>&1 &)
         sleep 1
+        """;
+
+    // Answers NAME with the address it listens on, anything else with NXDOMAIN.
+    private const string DnsResponder = """
+        import socket, sys
+        s = socket.socket(socket.AF_INET, socket.SOCK_DGRAM); s.bind((sys.argv[1], 53))
+        name = b''.join(bytes([len(l)]) + l.encode() for l in sys.argv[2].split('.')) + b'\0'
+        while True:
+            q, a = s.recvfrom(512); end = q.index(0, 12) + 5; hit = q[12:end - 4] == name
+            s.sendto(q[:2] + (b'\x81\x80\0\1\0\1' if hit else b'\x81\x83\0\1\0\0') + b'\0\0\0\0' + q[12:end]
+                     + (b'\xc0\x0c\0\1\0\1\0\0\0\x3c\0\4' + socket.inet_aton(sys.argv[1]) if hit else b''), a)
         """;
 
     public VpnLab()
     {
         Down();
         File.WriteAllText(Path.Combine(Dir, "login"), "alice\n" + Pass + "\n");
+        File.WriteAllText(Path.Combine(Dir, "dns.py"), DnsResponder);
         Sh($"D='{Dir}'\n" + Setup);
     }
 
@@ -68,19 +82,19 @@ public sealed class VpnLab : IDisposable
 /// <summary>connect / disconnect / queryStatus / setKillSwitch as the page sends them, against VpnLab's servers.</summary>
 public class VpnTests(VpnLab lab) : IClassFixture<VpnLab>
 {
-    // DNS and the gateway's probes stay on this machine (the namespace's side).
+    // DNS and the gateway's probes stay on this machine (the namespace's side, beyond the tunnel's own subnet).
     private static readonly Dictionary<string, string> Env = new()
     {
         ["FENLETRA_DNS_SERVERS"] = "10.217.0.1",
-        ["FENLETRA_PROBE_HTTP"] = "http://10.214.1.1:8080/",
+        ["FENLETRA_PROBE_HTTP"] = "http://far.lab:8080/",
         ["FENLETRA_PROBE_HTTPS"] = "https://10.214.1.1:8080/",
     };
 
     private object Connect(string protocol, string profile, string port, string mode = "full", string[]? rules = null,
-        string user = "alice", string pass = VpnLab.Pass, string profileId = "") => new
+        string user = "alice", string pass = VpnLab.Pass, string profileId = "", bool dnsProtection = true) => new
     {
         profileId, config = lab.Profile(profile), server = "10.215.0.2", port, protocol, username = user, password = pass,
-        driver = "wintun", killSwitch = false, dnsProtection = true, dnsProvider = "quad9", tunnelMode = mode,
+        driver = "wintun", killSwitch = false, dnsProtection, dnsProvider = "quad9", tunnelMode = mode,
         splitRules = rules ?? new string[0],
     };
 
@@ -135,14 +149,15 @@ public class VpnTests(VpnLab lab) : IClassFixture<VpnLab>
         try
         {
             using var host = Start(Env);
-            host.Post("connect", Connect("openvpn-tcp", "tcp.ovpn", "1194", mode: "apps"));
+            // Without DNS protection's host routes: the gateway's lookups must find the tunnel by themselves.
+            host.Post("connect", Connect("openvpn-tcp", "tcp.ovpn", "1194", mode: "apps", dnsProtection: false));
             Assert.StartsWith("10.214.1.", Status(host, "CONNECTED").GetString());
             host.WaitFor("gatewayStatus", m => m.GetProperty("state").GetString() == "on");
-            // No route of the server's (10.217.0.0/24) and no default route through the tunnel: only the gateway uses it.
+            // No route to the server's side (10.217.0.0/24) and no default route through the tunnel: only the gateway uses it.
             var routes = Sh("ip route");
-            Assert.DoesNotContain("10.217.0.0/24", routes);
+            Assert.DoesNotContain("10.217.0", routes);
             Assert.DoesNotContain("default via 10.214", routes);
-            Assert.Contains("fenletra-lab", Sh("curl -sS --max-time 10 --socks5 127.0.0.1:18099 http://10.214.1.1:8080/"));
+            Assert.Contains("fenletra-lab", Sh("curl -sS --max-time 10 -x http://127.0.0.1:18099 http://far.lab:8080/"));
             host.Post("gatewayCheck");
             Assert.True(host.WaitFor("gatewayCheckResult", timeoutMs: 40000).GetProperty("result").GetProperty("http").GetBoolean());
 
@@ -165,11 +180,13 @@ public class VpnTests(VpnLab lab) : IClassFixture<VpnLab>
         Status(host, "DISCONNECTED");
         Assert.DoesNotContain("10.214.0.", Sh("ip -o -4 addr"));
 
-        host.Post("connect", Connect("openvpn-udp", "udp.ovpn", "1194", mode: "only", rules: new[] { "10.217.0.0/25", "10.217.0.200" }));
+        // The rules leave out the DNS protection's server (10.217.0.1), which gets a route of its own.
+        host.Post("connect", Connect("openvpn-udp", "udp.ovpn", "1194", mode: "only", rules: new[] { "10.217.0.128/26", "10.217.0.200" }));
         var ip = Status(host, "CONNECTED").GetString()!;
         var routes = Sh("ip route");
-        Assert.Contains("10.217.0.0/25 via 10.214.0.1", routes);
+        Assert.Contains("10.217.0.128/26 via 10.214.0.1", routes);
         Assert.Contains("10.217.0.200 via 10.214.0.1", routes);
+        Assert.Contains("10.217.0.1 via 10.214.0.1", routes);
         Assert.DoesNotContain("10.217.0.0/24", routes);
         Disconnect(host, ip);
     }
