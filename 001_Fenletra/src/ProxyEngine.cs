@@ -158,7 +158,7 @@ namespace Fenletra
                             if (l.Length > 0 && !l.StartsWith("Proxy-", StringComparison.OrdinalIgnoreCase)
                                 && !l.StartsWith("Connection:", StringComparison.OrdinalIgnoreCase) && !l.StartsWith("Keep-Alive:", StringComparison.OrdinalIgnoreCase))
                                 head.Append(l).Append("\r\n");
-                        if (asProxy && _up!.HasAuth) head.Append("Proxy-Authorization: " + _up.BasicHeader + "\r\n");
+                        if (asProxy) head.Append(ProxyAuthorization(_up!));
                         await WriteAsync(remote, head.Append("Connection: close\r\n\r\n").ToString());
                     }
                 }
@@ -222,7 +222,7 @@ namespace Fenletra
         private static async Task HttpConnectAsync(Stream s, UpstreamProxy up, string host, int port)
         {
             string hp = HostPort(host, port);
-            await WriteAsync(s, $"CONNECT {hp} HTTP/1.1\r\nHost: {hp}\r\n" + (up.HasAuth ? "Proxy-Authorization: " + up.BasicHeader + "\r\n" : "") + "\r\n");
+            await WriteAsync(s, $"CONNECT {hp} HTTP/1.1\r\nHost: {hp}\r\n" + ProxyAuthorization(up) + "\r\n");
             string status = (await ReadHeadAsync(s, "")).Split('\r')[0];   // "HTTP/1.1 200 Connection established"
             if (!status.StartsWith("HTTP/") || status.Length < 12) throw new ProxyException("The proxy does not speak HTTP");
             string code = status.Substring(9, 3);
@@ -233,8 +233,14 @@ namespace Fenletra
         // tinyproxy answers a missing or wrong login with 401 instead of 407.
         internal static void ThrowIfLoginRefused(UpstreamProxy up, string code)
         {
-            if (code is "407" or "401") throw new ProxyException(up.HasAuth ? "The proxy rejected the login" : "The proxy requires a login", auth: true);
+            if (code is "407" or "401") throw LoginRefused(up);
         }
+
+        private static ProxyException LoginRefused(UpstreamProxy up) =>
+            new(up.HasAuth ? "The proxy rejected the login" : "The proxy requires a login", auth: true);
+
+        /// <summary>The upstream's login as a header line, or nothing when it has none.</summary>
+        internal static string ProxyAuthorization(UpstreamProxy up) => up.HasAuth ? "Proxy-Authorization: " + up.BasicHeader + "\r\n" : "";
 
         // RFC 1928, with the user/password sub-negotiation of RFC 1929.
         private static async Task Socks5ConnectAsync(Stream s, UpstreamProxy up, string host, int port)
@@ -249,9 +255,9 @@ namespace Fenletra
                 // Some servers just hang up on a wrong password instead of answering.
                 byte[] r;
                 try { r = await ReadExactAsync(s, 2); } catch (EndOfStreamException) { r = [1, 1]; }
-                if (r[1] != 0) throw new ProxyException("The proxy rejected the login", auth: true);
+                if (r[1] != 0) throw LoginRefused(up);
             }
-            else if (m[1] != 0) throw new ProxyException(up.HasAuth ? "The proxy rejected the login" : "The proxy requires a login", auth: true);
+            else if (m[1] != 0) throw LoginRefused(up);
 
             byte[] addr = IPAddress.TryParse(host, out var ip)
                 ? [(byte)(ip.AddressFamily == AddressFamily.InterNetwork ? 1 : 4), .. ip.GetAddressBytes()]

@@ -53,7 +53,7 @@ namespace Fenletra
                     s = tls;
                 }
                 var req = Encoding.ASCII.GetBytes($"GET {(asProxy ? url.AbsoluteUri : url.PathAndQuery)} HTTP/1.1\r\nHost: {url.Authority}\r\n"
-                    + (asProxy && up.HasAuth ? "Proxy-Authorization: " + up.BasicHeader + "\r\n" : "") + "Connection: close\r\n\r\n");
+                    + (asProxy ? ProxyEngine.ProxyAuthorization(up) : "") + "Connection: close\r\n\r\n");
                 await s.WriteAsync(req, 0, req.Length);
                 var status = Encoding.ASCII.GetString(await ProxyEngine.ReadExactAsync(s, 12));   // "HTTP/1.1 200"
                 if (!status.StartsWith("HTTP/")) throw new IOException("Not an HTTP answer");
