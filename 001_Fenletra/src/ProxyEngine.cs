@@ -430,7 +430,7 @@ namespace Fenletra
         }
 
         // Byte by byte, so nothing after the blank line is taken: tunnel data may follow at once.
-        private static async Task<string> ReadHeadAsync(Stream s, string start)
+        internal static async Task<string> ReadHeadAsync(Stream s, string start)
         {
             var sb = new StringBuilder(start);
             var one = new byte[1];

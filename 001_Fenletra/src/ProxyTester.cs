@@ -37,7 +37,8 @@ namespace Fenletra
             try
             {
                 var url = new Uri(Environment.GetEnvironmentVariable("FENLETRA_PROBE_" + name) is { Length: > 0 } v ? v : https ? DefaultHttps : DefaultHttp);
-                // As ProxyEngine sends it: plain http:// to an HTTP or HTTPS proxy goes as a proxy request, not through CONNECT.
+                // As ProxyEngine sends it: plain http:// to an HTTP or HTTPS proxy goes as a proxy request, not through CONNECT,
+                // so the proxy's own failure (400 or more) comes back as the answer and fails the probe as a refused CONNECT does.
                 bool asProxy = url.Scheme == Uri.UriSchemeHttp && up.Kind != ProxyKind.Socks5;
                 var sw = Stopwatch.StartNew();
                 using var tunnel = await ProxyEngine.OpenAsync(up, url.DnsSafeHost, url.Port, ct, asProxy);
@@ -57,7 +58,13 @@ namespace Fenletra
                 await s.WriteAsync(req, 0, req.Length);
                 var status = Encoding.ASCII.GetString(await ProxyEngine.ReadExactAsync(s, 12));   // "HTTP/1.1 200"
                 if (!status.StartsWith("HTTP/")) throw new IOException("Not an HTTP answer");
-                if (asProxy) ProxyEngine.ThrowIfLoginRefused(up, status.Substring(9, 3));
+                if (asProxy)
+                {
+                    string code = status.Substring(9, 3);
+                    ProxyEngine.ThrowIfLoginRefused(up, code);
+                    if (int.TryParse(code, out int n) && n >= 400)
+                        throw new ProxyException("The proxy refused: " + status.Substring(9) + (await ProxyEngine.ReadHeadAsync(s, "")).Split('\r')[0]);
+                }
                 return true;
             }
             catch (Exception ex)

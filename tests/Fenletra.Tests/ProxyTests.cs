@@ -134,13 +134,18 @@ public sealed class ProxyTests : IClassFixture<ProxyServers>
     }
 
     [Fact]
-    public void ProxyLoginComesFromTheVaultOnlyUnderTheUsersKey()
+    public void ProxyLoginComesFromTheVaultOnlyUnderTheUsersKey_ProxysOwnErrorFailsTheProbe()
     {
-        using var host = FenletraHost.Start(_s.Env, _s.TrustingHome(), args: "--minimized");
+        // The HTTP probe's site is a closed port: tinyproxy answers its own 500, which is no working HTTP.
+        var env = _s.Env;
+        env["FENLETRA_PROBE_HTTP"] = $"http://127.0.0.1:{FenletraHost.FreePort()}/";
+        using var host = FenletraHost.Start(env, _s.TrustingHome(), args: "--minimized");
         host.Post("saveCredential", new { profileId = "proxy-work", username = "u", password = "p" });
         var test = new { tag = "vault", type = "http", host = "127.0.0.1", port = _s.Tiny.ToString(), user = "u", pass = "", id = "work" };
         host.Post("proxyTest", test);
-        Assert.True(Result(host, "vault").GetProperty("authOk").GetBoolean());
+        var r = Result(host, "vault");
+        Assert.True(r.GetProperty("reachable").GetBoolean() && r.GetProperty("authOk").GetBoolean() && !r.GetProperty("http").GetBoolean(), r.ToString());
+        Assert.StartsWith("HTTP test: The proxy refused: 500", r.GetProperty("error").GetString());
 
         // Another key (another account, another machine) can't read the vault file: the blank password stays blank.
         File.Delete(Path.Combine(host.Home, ".config/dpapi-stand-in.key"));
