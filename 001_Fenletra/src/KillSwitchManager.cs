@@ -60,11 +60,10 @@ namespace Fenletra
                     RunNetsh($"advfirewall firewall add rule name=\"{RulePrefix}ServerIP\" dir=out action=allow remoteip={serverAddress}");
                 }
 
-                RunNetsh($"advfirewall firewall add rule name=\"{RulePrefix}BlockLeaks\" dir=out action=block");
-
-                // Set once the commands are issued; RunNetsh never reports whether netsh accepted
-                // them.
-                _isActive = true;
+                // A block rule would override every allow rule above, so the rest is blocked by the
+                // default outbound policy, which the allow rules do override. Active only once netsh
+                // has taken it.
+                _isActive = RunNetsh("advfirewall set allprofiles firewallpolicy blockinbound,blockoutbound");
             }
             catch (Exception) { }
         }
@@ -106,13 +105,15 @@ namespace Fenletra
                 // netsh fail, which is ignored.
                 RunNetsh($"advfirewall firewall delete rule name=\"{RulePrefix}BlockAll\"");
                 RunNetsh($"advfirewall firewall delete rule name=\"{RulePrefix}IPv6\"");
+                // Back to Windows' default policy, which lets outbound traffic through.
+                RunNetsh("advfirewall set allprofiles firewallpolicy blockinbound,allowoutbound");
                 _ipv6Shield = false;
                 _isActive = false;
             }
             catch (Exception) { }
         }
 
-        private static void RunNetsh(string args)
+        private static bool RunNetsh(string args)
         {
             try
             {
@@ -122,11 +123,11 @@ namespace Fenletra
                     UseShellExecute = false,
                     WindowStyle = ProcessWindowStyle.Hidden
                 };
-                // Waits at most one second and ignores the exit code, so a slow netsh may still be
-                // running when the next command starts.
-                Process.Start(psi)?.WaitForExit(1000);
+                // netsh exits with 0 only when it has made the change.
+                using var p = Process.Start(psi);
+                return p != null && p.WaitForExit(10000) && p.ExitCode == 0;
             }
-            catch { }
+            catch { return false; }
         }
     }
 }

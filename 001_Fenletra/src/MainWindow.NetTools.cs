@@ -66,13 +66,16 @@ namespace Fenletra
                 string o = pr.StandardOutput.ReadToEnd();
                 if (!pr.WaitForExit(4000)) { try { pr.Kill(); } catch { } return null; }
                 // Вывод netsh: "State" / "Status"
-                bool connected = false;
+                // Windows in another language translates the state's label and value, and netsh
+                // prints an SSID only for an associated interface, so only an English state other
+                // than "connected" clears the flag.
+                bool connected = true;
                 string? ssid = null;
                 foreach (string line in o.Split('\n'))
                 {
                     Match m = Regex.Match(line, @"^\s*(State|Status)\s*:\s*(.+?)\s*$", RegexOptions.IgnoreCase);
-                    if (m.Success) connected = m.Groups[2].Value.Equals("connected",
-                        StringComparison.OrdinalIgnoreCase);
+                    if (m.Success) connected = !Regex.IsMatch(m.Groups[2].Value,
+                        "^(disconnected|disconnecting|discovering|associating|authenticating|not ready)$", RegexOptions.IgnoreCase);
                     // The leading anchor keeps BSSID lines from matching. The first SSID seen is
                     // kept, while the last State line sets the connected flag.
                     Match s = Regex.Match(line, @"^\s*SSID\s*:\s*(.+?)\s*$");

@@ -632,18 +632,18 @@ namespace Fenletra
 
         public void PostWebMessage(object obj)
         {
-            // Messages posted before WebView2 is initialized are dropped, including the traffic
-            // samples that start in the constructor.
-            if (_webView == null || _webView.CoreWebView2 == null) return;
             try
             {
-                // Calls from background threads are marshaled to the UI thread, because
-                // CoreWebView2 must be used there.
+                // Calls from background threads are marshaled to the UI thread first, because
+                // CoreWebView2 must be used there, its null check included.
                 if (InvokeRequired)
                 {
                     BeginInvoke(new Action(() => PostWebMessage(obj)));
                     return;
                 }
+                // Messages posted before WebView2 is initialized are dropped, including the traffic
+                // samples that start in the constructor.
+                if (_webView == null || _webView.CoreWebView2 == null) return;
                 string json = JsonSerializer.Serialize(obj);
                 _webView.CoreWebView2.PostWebMessageAsJson(json);
             }

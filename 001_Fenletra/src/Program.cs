@@ -87,7 +87,12 @@ namespace Fenletra
                             Guid.NewGuid().ToString("N") + "__" + System.IO.Path.GetFileName(cfg));
                         System.IO.File.Copy(cfg, inbox, overwrite: true);
                     }
-                    catch { }
+                    catch (Exception ex)
+                    {
+                        // The running copy never gets the file, so the user is told here.
+                        MessageBox.Show("fenletra could not open " + System.IO.Path.GetFileName(cfg) + ": " + ex.Message,
+                            "fenletra", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                    }
                 }
                 // Sent as a broadcast because this process has no handle to the running copy's
                 // window. It is sent even without a config, so a bare relaunch still brings the

@@ -29,8 +29,8 @@ internal static class Program
     private static extern bool InternetSetOption(IntPtr hInternet, int dwOption, IntPtr lpBuffer, int dwBufferLength);
 
     /// <summary>
-    /// Per-user location under LocalApplicationData. Uninstall always deletes this path, not any
-    /// directory chosen at install time.
+    /// Per-user location under LocalApplicationData. Uninstall deletes the directory recorded at
+    /// install time, and this path only when none was recorded.
     /// </summary>
     public static string DefaultInstallDir => Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
@@ -482,6 +482,11 @@ internal static class Program
     {
         try
         {
+            // Read before the Uninstall entry that records it is deleted below.
+            string installDir;
+            using (var entry = Registry.CurrentUser.OpenSubKey(UninstallRegKeyPath))
+                installDir = entry?.GetValue("InstallLocation") as string ?? DefaultInstallDir;
+
             // Unlike the cleanup before install, this kills only the named processes, not their
             // children, and does not wait for them to exit.
             var processes = Process.GetProcessesByName(AppName);
@@ -494,6 +499,19 @@ internal static class Program
             foreach (var p in ovpnProcesses)
             {
                 try { p.Kill(); } catch { }
+            }
+
+            // The OpenVPN service that setup registered keeps files in bin open; -remove stops and
+            // deletes it.
+            string openvpnServExe = Path.Combine(installDir, "bin", "openvpnserv.exe");
+            if (File.Exists(openvpnServExe))
+            {
+                var removePsi = new ProcessStartInfo(openvpnServExe, "-remove")
+                {
+                    CreateNoWindow = true,
+                    UseShellExecute = false
+                };
+                try { Process.Start(removePsi)?.WaitForExit(5000); } catch { }
             }
 
             RestoreProxySettings();
@@ -509,7 +527,6 @@ internal static class Program
             // Missing keys are ignored, so running uninstall twice does not fail here.
             Registry.CurrentUser.DeleteSubKeyTree(UninstallRegKeyPath, throwOnMissingSubKey: false);
 
-            string installDir = DefaultInstallDir;
             if (Directory.Exists(installDir))
             {
                 // The one-second timeout lets this process exit first, since the uninstaller

@@ -8,6 +8,8 @@ internal class SetupForm : Form
     private CheckBox _chkDesktop;
     private CheckBox _chkLaunch;
     private Label _lblStatus;
+    // While the install runs, closing the window would end setup halfway.
+    private bool _installing;
 
     public SetupForm()
     {
@@ -27,6 +29,7 @@ internal class SetupForm : Form
         var logo = Ui.LoadLogo(this);
 
         BuildUI(logo);
+        FormClosing += (_, e) => e.Cancel |= _installing && e.CloseReason == CloseReason.UserClosing;
     }
 
     private void BuildUI(Image logo)
@@ -133,6 +136,7 @@ internal class SetupForm : Form
     {
         // Everything is disabled before the first await, so the user cannot start a second install
         // or change options while the work runs.
+        _installing = true;
         _btnInstall.Enabled = false;
         _btnInstall.Text = "Installing…";
         _btnCancel.Enabled = false;
@@ -175,6 +179,7 @@ internal class SetupForm : Form
             _btnCancel.Text = "Close";
             return;
         }
+        finally { _installing = false; }
 
         _lblStatus.Text = launch ? "Installed. Opening fenletra…" : "Installed. You can find fenletra in the Start menu.";
         _lblStatus.ForeColor = Ui.Green;

@@ -260,18 +260,22 @@ namespace Microsoft.Web.WebView2.WinForms
     {
         public Color DefaultBackgroundColor { get => BackColor; set => BackColor = value; }
 
-        public CoreWebView2? CoreWebView2 { get; private set; }
+        private CoreWebView2? _core;
+
+        /// <summary>As the real control's, only the thread that made the control may read it.</summary>
+        public CoreWebView2? CoreWebView2 =>
+            InvokeRequired ? throw new InvalidOperationException("CoreWebView2 can only be accessed from the UI thread.") : _core;
 
         /// <summary>Called on the UI thread, whose context later carries WebMessageReceived.</summary>
         public Task EnsureCoreWebView2Async(CoreWebView2Environment? environment = null)
         {
-            CoreWebView2 ??= new CoreWebView2(SynchronizationContext.Current, environment?.UserDataFolder);
+            _core ??= new CoreWebView2(SynchronizationContext.Current, environment?.UserDataFolder);
             return Task.CompletedTask;
         }
 
         protected override void Dispose(bool disposing)
         {
-            if (disposing) CoreWebView2?.Dispose();
+            if (disposing) _core?.Dispose();
             base.Dispose(disposing);
         }
     }

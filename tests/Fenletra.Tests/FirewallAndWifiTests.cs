@@ -39,6 +39,8 @@ public class FirewallAndWifiTests
         Assert.Null(Ssid()); // no wireless interface at all
         File.WriteAllText(state, "name=Wi-Fi\nstate=connected\nssid=Home Net 5G\nbssid=aa:bb:cc:dd:ee:ff\n");
         Assert.Equal("Home Net 5G", Ssid());
+        File.WriteAllText(state, "name=WLAN\nstate=Verbunden\nssid=Heimnetz\n"); // as netsh prints it on a German Windows
+        Assert.Equal("Heimnetz", Ssid());
         File.WriteAllText(state, "name=Wi-Fi\nstate=disconnected\n");
         Assert.Null(Ssid());
     }

@@ -91,10 +91,10 @@ public class VpnTests(VpnLab lab) : IClassFixture<VpnLab>
     };
 
     private object Connect(string protocol, string profile, string port, string mode = "full", string[]? rules = null,
-        string user = "alice", string pass = VpnLab.Pass, string profileId = "", bool dnsProtection = true) => new
+        string user = "alice", string pass = VpnLab.Pass, string profileId = "", bool dnsProtection = true, bool killSwitch = false) => new
     {
         profileId, config = lab.Profile(profile), server = "10.215.0.2", port, protocol, username = user, password = pass,
-        driver = "wintun", killSwitch = false, dnsProtection, dnsProvider = "quad9", tunnelMode = mode,
+        driver = "wintun", killSwitch, dnsProtection, dnsProvider = "quad9", tunnelMode = mode,
         splitRules = rules ?? new string[0],
     };
 
@@ -120,9 +120,13 @@ public class VpnTests(VpnLab lab) : IClassFixture<VpnLab>
     [Fact]
     public void OpenVpnUdpWithTheVaultsLoginCountsTrafficAndTakesTheKillSwitch()
     {
-        using var host = Start(Env);
+        // netsh can't write its rules (as without administrator rights) while the connect asks for the kill switch.
+        var home = NewHome();
+        var rules = Path.Combine(home, "firewall", "rules");
+        File.WriteAllText(Path.Combine(home, "firewall"), "");
+        using var host = Start(new Dictionary<string, string>(Env) { ["FENLETRA_NETSH_RULES"] = rules }, home);
         host.Post("saveCredential", new { profileId = "home", username = "alice", password = VpnLab.Pass });
-        host.Post("connect", Connect("openvpn-udp", "udp.ovpn", "1194", user: "", pass: "", profileId: "home"));
+        host.Post("connect", Connect("openvpn-udp", "udp.ovpn", "1194", user: "", pass: "", profileId: "home", killSwitch: true));
         Status(host, "CONNECTING");
         var ip = Status(host, "CONNECTED").GetString()!;
         Assert.StartsWith("10.214.0.", ip);
@@ -133,12 +137,15 @@ public class VpnTests(VpnLab lab) : IClassFixture<VpnLab>
         Assert.Equal(ip, q.GetProperty("ipAssigned").GetString());
         TrafficGrows(host, "10.217.0.1"); // through the route the server pushed
 
-        var rules = Path.Combine(host.Home, ".netsh-rules");
+        // That lockdown never took, so the next request builds it; the rest is blocked by policy, not by a block rule.
+        File.Delete(Path.Combine(home, "firewall"));
         host.Post("setKillSwitch", new { enabled = true });
         Eventually(() => File.Exists(rules) && File.ReadAllText(rules).Contains("name=Fenletra-KS-ServerIP dir=out action=allow remoteip=10.215.0.2")
-            && File.ReadAllText(rules).Contains("name=Fenletra-KS-BlockLeaks dir=out action=block"), what: "lockdown rules");
+            && File.ReadAllText(rules + ".policy").Trim() == "blockinbound,blockoutbound", what: "lockdown");
+        Assert.DoesNotContain("action=block", File.ReadAllText(rules));
         host.Post("setKillSwitch", new { enabled = false });
-        Eventually(() => File.ReadAllText(rules).Trim() == "", what: "lockdown lifted");
+        Eventually(() => File.ReadAllText(rules).Trim() == "" && File.ReadAllText(rules + ".policy").Trim() == "blockinbound,allowoutbound",
+            what: "lockdown lifted");
         Disconnect(host, ip);
     }
 
