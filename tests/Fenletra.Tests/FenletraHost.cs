@@ -4,6 +4,7 @@ using System.Net.Http;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using System.Xml.Linq;
 using Xunit;
 
@@ -22,14 +23,13 @@ internal sealed class FenletraHost : IDisposable
     private static readonly string Configuration = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/')).Parent!.Name;
 
     private readonly HttpClient _http = new();
-    private readonly string _bridge;
+    private string _bridge = "";
     private readonly List<JsonElement> _unread = new();
 
-    private FenletraHost(string home, int port, Process process)
+    private FenletraHost(string home, Process process)
     {
         Home = home;
         Process = process;
-        _bridge = $"http://127.0.0.1:{port}/__bridge/";
     }
 
     public string Home { get; }
@@ -48,7 +48,7 @@ internal sealed class FenletraHost : IDisposable
         {
             UseShellExecute = false, WorkingDirectory = home, RedirectStandardOutput = true, RedirectStandardError = true
         };
-        foreach (var name in new[] { "XDG_DATA_HOME", "XDG_CONFIG_HOME", "FENLETRA_WEBVIEW_BROWSER" }) psi.EnvironmentVariables.Remove(name);
+        foreach (var name in new[] { "XDG_DATA_HOME", "XDG_CONFIG_HOME", "FENLETRA_WEBVIEW_BROWSER", "FENLETRA_WEBVIEW_PORT" }) psi.EnvironmentVariables.Remove(name);
         psi.EnvironmentVariables["HOME"] = home;
         psi.EnvironmentVariables["PATH"] = Path.Combine(Root, "stubs", "bin") + ":" + Environment.GetEnvironmentVariable("PATH");
         psi.EnvironmentVariables["LD_LIBRARY_PATH"] = Path.Combine(Root, "stubs", "lib");
@@ -76,10 +76,8 @@ internal sealed class FenletraHost : IDisposable
     public static FenletraHost Start(IDictionary<string, string>? env = null, string? home = null, string? exe = null, params string[] args)
     {
         home ??= NewHome();
-        int port = FreePort();
-        var vars = new Dictionary<string, string>(env ?? new Dictionary<string, string>()) { ["FENLETRA_WEBVIEW_PORT"] = port.ToString() };
-        var process = Process.Start(MonoStart(exe ?? Built("001_Fenletra", "fenletra.exe"), home, vars, args))!;
-        var host = new FenletraHost(home, port, process);
+        var process = Process.Start(MonoStart(exe ?? Built("001_Fenletra", "fenletra.exe"), home, env, args))!;
+        var host = new FenletraHost(home, process);
         process.OutputDataReceived += (_, e) => { lock (host.Output) host.Output.AppendLine(e.Data); };
         process.ErrorDataReceived += (_, e) => { lock (host.Output) host.Output.AppendLine(e.Data); };
         process.BeginOutputReadLine();
@@ -178,6 +176,16 @@ internal sealed class FenletraHost : IDisposable
     private void Listen()
     {
         var until = DateTime.UtcNow.AddSeconds(60);
+        // The stand-in takes a free port itself and prints its address: a port chosen here could be taken by
+        // another socket in the seconds before the program binds it, and a request there would go unanswered.
+        while (true)
+        {
+            Match printed;
+            lock (Output) printed = Regex.Match(Output.ToString(), @"WebView2 stand-in: (\S+/)");
+            if (printed.Success) { _bridge = printed.Groups[1].Value + "__bridge/"; break; }
+            if (DateTime.UtcNow > until || Process.HasExited) throw new InvalidOperationException("No bridge: " + Output);
+            Thread.Sleep(100);
+        }
         Stream stream;
         while (true)
         {
