@@ -38,7 +38,7 @@ internal sealed class FenletraHost : IDisposable
     /// <summary>What the program printed, for the failure messages.</summary>
     public StringBuilder Output { get; } = new();
 
-    /// <summary>The built file of one of the projects, e.g. Built("001_Fenletra", "fenletra.exe").</summary>
+    /// <summary>The built file of one of the projects, e.g. Built("Fenletra", "fenletra.exe").</summary>
     public static string Built(string project, string file) => Path.Combine(Root, project, "bin", Configuration, "net48", file);
 
     /// <summary>A Mono start of exe with the stand-ins on PATH and LD_LIBRARY_PATH and HOME as given.</summary>
@@ -76,7 +76,7 @@ internal sealed class FenletraHost : IDisposable
     public static FenletraHost Start(IDictionary<string, string>? env = null, string? home = null, string? exe = null, params string[] args)
     {
         home ??= NewHome();
-        var process = Process.Start(MonoStart(exe ?? Built("001_Fenletra", "fenletra.exe"), home, env, args))!;
+        var process = Process.Start(MonoStart(exe ?? Built("Fenletra", "fenletra.exe"), home, env, args))!;
         var host = new FenletraHost(home, process);
         process.OutputDataReceived += (_, e) => { lock (host.Output) host.Output.AppendLine(e.Data); };
         process.ErrorDataReceived += (_, e) => { lock (host.Output) host.Output.AppendLine(e.Data); };

@@ -40,7 +40,7 @@ public sealed class InstallerTests : IDisposable
     [Fact]
     public void SilentInstallThenUninstall()
     {
-        Assert.Equal(0, Run(Built("002_FenletraInstaller", "fenletra-setup.exe"), _home, null, "--silent"));
+        Assert.Equal(0, Run(Built("FenletraInstaller", "fenletra-setup.exe"), _home, null, "--silent"));
         var dir = InstallDir(_home);
         Assert.True(File.Exists(Path.Combine(dir, "fenletra.exe")));
         Assert.True(File.Exists(Path.Combine(dir, "www", "index.html")));
@@ -56,7 +56,7 @@ public sealed class InstallerTests : IDisposable
         Sh($"chmod +x '{service}'");
 
         using var app = Start(home: _home, exe: Path.Combine(dir, "fenletra.exe"));
-        Assert.Equal(0, Run(Built("002_FenletraInstaller", "fenletra-setup.exe"), _home, null, "--uninstall", "--silent"));
+        Assert.Equal(0, Run(Built("FenletraInstaller", "fenletra-setup.exe"), _home, null, "--uninstall", "--silent"));
         AssertUninstalled(_home);
         Assert.Equal("-remove", File.ReadAllText(Path.Combine(_home, "openvpnserv.log")).Trim());
     }
@@ -66,7 +66,7 @@ public sealed class InstallerTests : IDisposable
     {
         // Installed while LocalApplicationData was elsewhere: the uninstaller removes the folder the entry records.
         var apps = Path.Combine(_home, "apps");
-        Assert.Equal(0, Run(Built("002_FenletraInstaller", "fenletra-setup.exe"), _home, new Dictionary<string, string> { ["XDG_DATA_HOME"] = apps }, "/S"));
+        Assert.Equal(0, Run(Built("FenletraInstaller", "fenletra-setup.exe"), _home, new Dictionary<string, string> { ["XDG_DATA_HOME"] = apps }, "/S"));
         var dir = Path.Combine(apps, "Programs", "fenletra");
         Assert.Equal(0, Run(Path.Combine(dir, "Uninstall-fenletra.exe"), _home, null, "--silent"));
         AssertUninstalled(_home, dir);
@@ -76,7 +76,7 @@ public sealed class InstallerTests : IDisposable
     public void ScreenshotIsThePngOfTheSetupWindow()
     {
         var png = Path.Combine(_home, "setup.png");
-        Assert.Equal(0, Run(Built("002_FenletraInstaller", "fenletra-setup.exe"), _home, null, "--screenshot", png));
+        Assert.Equal(0, Run(Built("FenletraInstaller", "fenletra-setup.exe"), _home, null, "--screenshot", png));
         using var image = Image.FromFile(png);
         Assert.Equal(new Size(580, 470), image.Size);
     }
@@ -86,7 +86,7 @@ public sealed class InstallerTests : IDisposable
     {
         int port = FreePort();
         var env = new Dictionary<string, string> { ["FENLETRA_WEBVIEW_PORT"] = port.ToString() };
-        using var setup = Process.Start(MonoStart(Built("002_FenletraInstaller", "fenletra-setup.exe"), _home, env))!;
+        using var setup = Process.Start(MonoStart(Built("FenletraInstaller", "fenletra-setup.exe"), _home, env))!;
         try
         {
             Eventually(() => !setup.HasExited ? Visible("Install")
