@@ -353,7 +353,7 @@ namespace Fenletra
                     }
                     case "pingHosts":
                     {
-                        var items = new List<(string, string, int, bool)>();
+                        var items = new List<(string id, string host, int port, bool tcp)>();
                         if (payload.ValueKind == JsonValueKind.Object && payload.TryGetProperty("items", out var pingItems) && pingItems.ValueKind == JsonValueKind.Array)
                         {
                             foreach (var el in pingItems.EnumerateArray())
@@ -372,7 +372,7 @@ namespace Fenletra
                         _ = Task.Run(async () =>
                         {
                             var hostResults = await Task.WhenAll(items.Select(async it =>
-                                new { id = it.Item1, ping = await NetTools.PingAsync(it.Item2, it.Item3, it.Item4) }));
+                                new { it.id, ping = await NetTools.PingAsync(it.host, it.port, it.tcp) }));
                             PostWebMessage(new { type = "pingResult", items = hostResults });
                         });
                         break;
@@ -407,20 +407,20 @@ namespace Fenletra
                         string pass = payload.TryGetProperty("password", out var pp) ? pp.GetString() ?? "" : "";
                         // All three values must be non-empty; otherwise nothing is saved and no
                         // reply is sent.
-                        if (id.Length > 0 && user.Length > 0 && pass.Length > 0) Fenletra.CredentialVault.Save(id, user, pass);
+                        if (id.Length > 0 && user.Length > 0 && pass.Length > 0) CredentialVault.Save(id, user, pass);
                         break;
                     }
                     case "deleteCredential":
                     {
-                        if (payload.ValueKind == JsonValueKind.Object && payload.TryGetProperty("profileId", out var pid2))
-                            Fenletra.CredentialVault.Delete(pid2.GetString() ?? "");
+                        if (payload.ValueKind == JsonValueKind.Object && payload.TryGetProperty("profileId", out var pid))
+                            CredentialVault.Delete(pid.GetString() ?? "");
                         break;
                     }
                     case "queryCredential":
                     {
-                        if (payload.ValueKind != JsonValueKind.Object || !payload.TryGetProperty("profileId", out var pid3)) break;
-                        string id = pid3.GetString() ?? "";
-                        PostWebMessage(new { type = "credentialState", profileId = id, has = Fenletra.CredentialVault.Has(id) });
+                        if (payload.ValueKind != JsonValueKind.Object || !payload.TryGetProperty("profileId", out var pid)) break;
+                        string id = pid.GetString() ?? "";
+                        PostWebMessage(new { type = "credentialState", profileId = id, has = CredentialVault.Has(id) });
                         break;
                     }
                     case "proxyConnect":
@@ -519,7 +519,7 @@ namespace Fenletra
             string? pass = payload.TryGetProperty("password", out var passEl) ? passEl.GetString() : null;
             // Supplied credentials win over the vault; the vault only fills in what was left blank.
             if ((string.IsNullOrWhiteSpace(user) || string.IsNullOrWhiteSpace(pass))
-                && profileId.Length > 0 && Fenletra.CredentialVault.TryLoad(profileId, out var vu, out var vp)) { user = vu; pass = vp; }
+                && profileId.Length > 0 && CredentialVault.TryLoad(profileId, out var vu, out var vp)) { user = vu; pass = vp; }
             string driver = payload.TryGetProperty("driver", out var driverEl) ? driverEl.GetString() ?? "wintun" : "wintun";
             bool ks = payload.TryGetProperty("killSwitch", out var ksEl) && ksEl.GetBoolean();
             bool dnsProt = payload.TryGetProperty("dnsProtection", out var dnsEl) && dnsEl.GetBoolean();
@@ -854,7 +854,7 @@ namespace Fenletra
                 // (an absent or non-bool value passes), and either "http" or "https" must be true.
                 bool ok = testResult.TryGetValue("reachable", out var r) && r is true
                           && (!testResult.TryGetValue("authOk", out var a) || a is not bool || a is true)
-                          && ((testResult.TryGetValue("http", out var h) && h is true) || (testResult.TryGetValue("https", out var sHttps) && sHttps is true));
+                          && ((testResult.TryGetValue("http", out var h) && h is true) || (testResult.TryGetValue("https", out var hs) && hs is true));
                 if (!ok)
                 {
                     string why = testResult.TryGetValue("error", out var e) ? e as string ?? "The proxy did not respond." : "The proxy did not respond.";
