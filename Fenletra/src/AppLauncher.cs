@@ -99,10 +99,10 @@ internal static class AppLauncher
             // quoted inside it.
             psi.ArgumentList.Add("\"" + exePath + "\" " + args);
             foreach (var kv in proxyEnv) psi.Environment[kv.Key] = kv.Value;
-            using var p0 = Process.Start(psi);
+            using var runas = Process.Start(psi);
             // Still running after 5 seconds, or an exit code of 0, counts as success; any other
             // exit code falls through to a direct start.
-            if (p0 != null && (!p0.WaitForExit(5000) || p0.ExitCode == 0)) return (true, note);
+            if (runas != null && (!runas.WaitForExit(5000) || runas.ExitCode == 0)) return (true, note);
             log?.Invoke("[Apps] Could not start the app with reduced rights. Starting it with the current rights.", "warn");
         }
         catch (Exception ex) { log?.Invoke("[Apps] Reduced-rights start failed: " + ex.Message, "warn"); }
