@@ -107,7 +107,7 @@ internal static class Program
     /// </summary>
     public static void PreInstallCleanup(string? installDir = null)
     {
-        // 0. Graceful WireGuard tunnel uninstallation
+        // Graceful WireGuard tunnel uninstallation
         try
         {
             // Falls back to the default location when no directory is given.
@@ -124,7 +124,7 @@ internal static class Program
         }
         catch { }
 
-        // 0.1 Dynamically discover and eliminate all WireGuard tunnel services
+        // Dynamically discover and eliminate all WireGuard tunnel services
         try
         {
             // Lists every service regardless of state, so stopped tunnel services are found and
@@ -146,7 +146,7 @@ internal static class Program
 
                     // The capture runs to the end of the line, so a trailing carriage return may
                     // be included; Trim below removes it.
-                    var matches = System.Text.RegularExpressions.Regex.Matches(output, @"SERVICE_NAME:\s*(WireGuardTunnel[^\n\n]*)", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                    var matches = System.Text.RegularExpressions.Regex.Matches(output, @"SERVICE_NAME:\s*(WireGuardTunnel[^\n]*)", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
                     foreach (System.Text.RegularExpressions.Match m in matches)
                     {
                         string svcName = m.Groups[1].Value.Trim();
@@ -155,21 +155,21 @@ internal static class Program
                             // "/y" answers the prompt to also stop dependent services. net stop,
                             // sc stop and sc delete run in that order, each with its own timeout,
                             // so a failed stop still leaves the delete to be tried.
-                            var stopPsi = new ProcessStartInfo("net.exe")
+                            var netStopPsi = new ProcessStartInfo("net.exe")
                             {
                                 ArgumentList = { "stop", svcName, "/y" },
                                 CreateNoWindow = true,
                                 UseShellExecute = false
                             };
-                            Process.Start(stopPsi)?.WaitForExit(3000);
+                            Process.Start(netStopPsi)?.WaitForExit(3000);
 
-                            var stopPsi2 = new ProcessStartInfo("sc.exe")
+                            var scStopPsi = new ProcessStartInfo("sc.exe")
                             {
                                 ArgumentList = { "stop", svcName },
                                 CreateNoWindow = true,
                                 UseShellExecute = false
                             };
-                            Process.Start(stopPsi2)?.WaitForExit(2000);
+                            Process.Start(scStopPsi)?.WaitForExit(2000);
 
                             var delPsi = new ProcessStartInfo("sc.exe")
                             {
@@ -186,7 +186,7 @@ internal static class Program
         }
         catch { }
 
-        // 1. Stop background OpenVPN service
+        // Stop background OpenVPN service
         try
         {
             var psi = new ProcessStartInfo("net.exe", "stop \"openvpnserv\" /y")
@@ -197,16 +197,16 @@ internal static class Program
             Process.Start(psi)?.WaitForExit(2000);
 
             // Also stop the interactive variant just in case
-            var psi2 = new ProcessStartInfo("net.exe", "stop \"OpenVPNServiceInteractive\" /y")
+            var interactivePsi = new ProcessStartInfo("net.exe", "stop \"OpenVPNServiceInteractive\" /y")
             {
                 CreateNoWindow = true,
                 UseShellExecute = false
             };
-            Process.Start(psi2)?.WaitForExit(2000);
+            Process.Start(interactivePsi)?.WaitForExit(2000);
         }
         catch { }
 
-        // 2. Terminate any running fenletra, openvpn, wireguard, wg, and tapctl processes
+        // Terminate any running fenletra, openvpn, wireguard, wg, and tapctl processes
         string[] procNames = { "fenletra", "wireguard", "openvpn", "wg", "tapctl" };
         // GetProcessesByName takes names without ".exe", but taskkill needs the extension, hence
         // the two forms below.
@@ -246,7 +246,7 @@ internal static class Program
         // are overwritten.
         System.Threading.Thread.Sleep(300);
 
-        // 3. Reset proxy settings
+        // Reset proxy settings
         RestoreProxySettings();
     }
 
@@ -359,10 +359,8 @@ internal static class Program
         }
 
         // Copy self to Uninstall-fenletra.exe in the install dir
-        string currentExe = Environment.ProcessPath!;
+        string? currentExe = Environment.ProcessPath;
         string uninstallerPath = Path.Combine(installDir, "Uninstall-fenletra.exe");
-        // Environment.ProcessPath can be null despite the "!" operator, which only silences the
-        // compiler; this check covers that case.
         if (!string.IsNullOrEmpty(currentExe) && File.Exists(currentExe))
         {
             try { File.Copy(currentExe, uninstallerPath, overwrite: true); } catch { }
@@ -460,8 +458,8 @@ internal static class Program
                 string? proxyServer = key.GetValue("ProxyServer") as string;
                 if (string.IsNullOrEmpty(proxyServer)) return;
 
-                bool hasSplit = proxyServer.Contains("127.0.0.1:18080") || proxyServer.Contains("127.0.0.1:18099");
-                if (!hasSplit) return;
+                bool isOurs = proxyServer.Contains("127.0.0.1:18080") || proxyServer.Contains("127.0.0.1:18099");
+                if (!isOurs) return;
 
                 // The registry is written before the two notifications so running WinINet clients
                 // re-read the new values.

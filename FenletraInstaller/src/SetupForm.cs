@@ -70,7 +70,7 @@ internal class SetupForm : Form
         _btnInstall.Click += BtnInstall_Click;
         footer.Controls.Add(_btnInstall, 2, 0);
 
-        var header = Ui.Header("Install fenletra", "VPN, proxy and per-app control.", logo, "v1.0.0");
+        var header = Ui.Header("Install fenletra", "VPN, proxy and per-app control.", logo, "v" + Program.AppVersion);
 
         var content = new FlowLayoutPanel
         {

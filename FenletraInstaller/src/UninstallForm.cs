@@ -44,8 +44,8 @@ internal class UninstallForm : Form
 
         // The empty label sits in the 100% first column, so the two buttons stay at the right
         // edge.
-        var lbDev = new Label { AutoSize = true };
-        footer.Controls.Add(lbDev, 0, 0);
+        var spacer = new Label { AutoSize = true };
+        footer.Controls.Add(spacer, 0, 0);
 
         _btnCancel = new ModernButton
         {
