@@ -250,9 +250,9 @@ namespace Fenletra
                 s.IsPinchZoomEnabled = false;
                 s.IsSwipeNavigationEnabled = false;
                 s.AreDevToolsEnabled = false;
-                _webView.CoreWebView2.NavigationStarting += (s2, e2) =>
-                { if (!e2.Uri.StartsWith("https://app.fenletra/", StringComparison.OrdinalIgnoreCase)) e2.Cancel = true; };
-                _webView.CoreWebView2.NewWindowRequested += (s2, e2) => { e2.Handled = true; OpenExternal(e2.Uri); };
+                _webView.CoreWebView2.NavigationStarting += (_, e) =>
+                { if (!e.Uri.StartsWith("https://app.fenletra/", StringComparison.OrdinalIgnoreCase)) e.Cancel = true; };
+                _webView.CoreWebView2.NewWindowRequested += (_, e) => { e.Handled = true; OpenExternal(e.Uri); };
                 _webView.CoreWebView2.WebMessageReceived += CoreWebView2_WebMessageReceived;
 
                 var folder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "www");
